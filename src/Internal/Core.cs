@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using HarmonyLib;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(VelvoTo.Internal.Core), "VelvoTo", VelvoTo.Frame.Version, "EldeLio")]
+
 namespace VelvoTo.Internal
 {
     /// <summary>
@@ -109,6 +111,16 @@ namespace VelvoTo.Internal
         {
             Guard.Self("quit", Lifecycle.Quit);
         }
+    }
+
+    /// <summary>One named piece of a mod's saved data, as the store reads and writes it.</summary>
+    internal interface IDataSlot
+    {
+        string Key { get; }
+        Mod Owner { get; }
+        void Load(System.Text.Json.Nodes.JsonObject entry);
+        System.Text.Json.Nodes.JsonObject Save();
+        void Unload();
     }
 
     /// <summary>

@@ -19,7 +19,7 @@ namespace VelvoTo.Internal
         /// ignoring case, so a bare file name such as "chair.glb" finds a namespaced resource. If
         /// neither matches, it throws FileNotFoundException.
         /// </summary>
-        public static GameObject LoadEmbedded(Assembly asm, string resource, Transform parent)
+        public static GameObject LoadEmbedded(Assembly asm, string resource, Transform parent = null)
         {
             var names = asm.GetManifestResourceNames();
             if (Array.IndexOf(names, resource) < 0)

@@ -13,6 +13,8 @@ using Object = UnityEngine.Object;
 
 namespace VelvoTo.Internal;
 
+using Phone = Il2CppScheduleOne.UI.Phone.Phone;
+
 /// <summary>
 /// Phone apps. Each app gets an icon copied from the game's own app-icon prefab
 /// on the home screen, relabelled and given its own image, opening a page built

@@ -15,9 +15,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.UI;
 using VelvoTo;
-using VelvoTo.Content;
 using VelvoTo.Internal;
-using VelvoTo.Tabs;
 
 namespace VelvoTo.Internal;
 
