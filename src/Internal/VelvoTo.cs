@@ -508,17 +508,17 @@ internal static class Lifecycle
         {
             var server = InstanceFinder.IsServer;
             var client = InstanceFinder.IsClient;
-            // Neither server nor client means offline, which counts as host while in a save.
+            // Neither server nor client means offline, which counts as single player while in a save.
             if (!server && !client)
-                return InSave ? NetRole.Host : NetRole.None;
+                return InSave ? NetRole.SinglePlayer : NetRole.None;
             if (client && !server)
                 return NetRole.Guest;
             int count = 0;
             try { count = Player.PlayerList?.Count ?? 0; } catch { }
-            // Server only when another player is connected. A lone server is reported as Host.
-            return count > 1 ? NetRole.Server : NetRole.Host;
+            // Host only when another player is connected. A lone server is single player.
+            return count > 1 ? NetRole.Host : NetRole.SinglePlayer;
         }
-        catch { return InSave ? NetRole.Host : NetRole.None; }
+        catch { return InSave ? NetRole.SinglePlayer : NetRole.None; }
     }
 
     public static void Scene(string name)
