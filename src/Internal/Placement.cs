@@ -84,7 +84,6 @@ internal static class Placement
     {
         var go = Models.Make(item, null)!;
         go.name = "VelvoTo_" + item.Id + "_" + r.Uid;
-        go.transform.SetPositionAndRotation(new Vector3(r.X, r.Y, r.Z), Quaternion.Euler(r.Pitch, r.Yaw, 0));
         go.SetActive(true);
 
         // Anything placed has to be something it can be picked up by and
@@ -102,6 +101,9 @@ internal static class Placement
             // 4. The 1e-4 floor keeps a zero-scaled axis from dividing by zero.
             bc.size = new Vector3(b.size.x / Mathf.Max(1e-4f, s.x), b.size.y / Mathf.Max(1e-4f, s.y), b.size.z / Mathf.Max(1e-4f, s.z));
         }
+        // Put in place only now: the bounds of a turned model are a world box around it, not the
+        // model's own shape, so the collider is shaped before the model is turned.
+        go.transform.SetPositionAndRotation(new Vector3(r.X, r.Y, r.Z), Quaternion.Euler(r.Pitch, r.Yaw, 0));
 
         var p = new PlacedItem(item, r, go);
         Live.Add(p);
