@@ -103,7 +103,7 @@ internal static class Placement
         }
         // Put in place only now: the bounds of a turned model are a world box around it, not the
         // model's own shape, so the collider is shaped before the model is turned.
-        go.transform.SetPositionAndRotation(new Vector3(r.X, r.Y, r.Z), Quaternion.Euler(r.Pitch, r.Yaw, 0));
+        go.transform.SetPositionAndRotation(new Vector3(r.X, r.Y, r.Z), Quaternion.Euler(r.Pitch, r.Yaw, r.Roll));
 
         var p = new PlacedItem(item, r, go);
         Live.Add(p);
@@ -308,7 +308,7 @@ internal static class Placement
             Uid = Guid.NewGuid().ToString("N")[..12],
             Id = item.Id,
             X = _ghostPos.x, Y = _ghostPos.y, Z = _ghostPos.z,
-            Yaw = rot.y, Pitch = rot.x
+            Yaw = rot.y, Pitch = rot.x, Roll = rot.z
         };
         // The record is saved before spawning, so if spawning fails the item is still kept and
         // comes back on the next load.

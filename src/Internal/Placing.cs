@@ -15,6 +15,7 @@ internal sealed class PlacedRecord
     public float Z { get; set; }
     public float Yaw { get; set; }
     public float Pitch { get; set; }
+    public float Roll { get; set; }
     /// <summary>
     /// Data starts empty, so a newly made record holds an empty dictionary rather than null.
     /// </summary>
