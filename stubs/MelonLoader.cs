@@ -110,6 +110,8 @@ namespace MelonLoader
     {
         private static readonly List<MelonPreferences_Category> Categories = new();
         private static Dictionary<string, Dictionary<string, string>> _file;
+        /// <summary>Text is written as it reads ("Ctrl+K", not "Ctrl\u002BK"), as the loader's own file has it.</summary>
+        private static readonly JsonSerializerOptions Plain = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
         public static string FilePath => Path.Combine(Utils.MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
 
@@ -129,7 +131,7 @@ namespace MelonLoader
             foreach (var c in Categories)
             {
                 if (!file.TryGetValue(c.Identifier, out var values)) file[c.Identifier] = values = new();
-                foreach (var e in c.Entries) values[e.Identifier] = JsonSerializer.Serialize(e.Boxed);
+                foreach (var e in c.Entries) values[e.Identifier] = JsonSerializer.Serialize(e.Boxed, Plain);
             }
             var lines = new List<string>();
             foreach (var c in file)
