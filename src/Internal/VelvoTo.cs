@@ -227,10 +227,14 @@ internal static class Keys
             // Cleared before handling, so Escape, Backspace and a new key all end the capture.
             Capturing = null;
             if (k == KeyCode.Escape)
+            {
+                FrameApp.Refresh();
                 return; // cancel
+            }
             if (k == KeyCode.Backspace || k == KeyCode.Delete)
             {
                 bind.Rebind(KeyCode.None, KeyMods.None);
+                FrameApp.Refresh();
                 return;
             }
             bind.Rebind(k, KeyInput.ModsHeld());
