@@ -144,8 +144,12 @@ namespace MelonLoader
             File.WriteAllLines(FilePath, lines);
         }
 
-        /// <summary>Forgets every category, as a new run of the loader starts without them.</summary>
-        public static void Forget() { Categories.Clear(); _file = null; }
+        /// <summary>Forgets these categories (all when none is named) and what was read from the file, as a new run of the loader starts without them.</summary>
+        public static void Forget(params string[] identifiers)
+        {
+            Categories.RemoveAll(c => identifiers.Length == 0 || identifiers.Contains(c.Identifier));
+            _file = null;
+        }
 
         internal static string Stored(string category, string key) =>
             Read().TryGetValue(category, out var values) && values.TryGetValue(key, out var text) ? text : null;

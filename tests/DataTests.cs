@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json.Nodes;
 using MelonLoader;
 using StandIn;
@@ -19,19 +18,6 @@ public class DataTests
         File.WriteAllText(FileOf(folder, modId), text);
     }
 
-    /// <summary>A new run of the loader for one mod: preferences are saved, forgotten and read back from the file,
-    /// then the other categories of this process are put back.</summary>
-    static T Restarted<T>(Func<T> start)
-    {
-        var field = typeof(MelonPreferences).GetField("Categories", BindingFlags.NonPublic | BindingFlags.Static);
-        var categories = (List<MelonPreferences_Category>)field.GetValue(null);
-        var kept = categories.ToList();
-        MelonPreferences.Save();
-        MelonPreferences.Forget();
-        try { return start(); }
-        finally { categories.Clear(); categories.AddRange(kept); }
-    }
-
     [Fact]
     public void ModSettingsHaveOneCategoryAndComeBackAfterARestart()
     {
@@ -42,7 +28,10 @@ public class DataTests
         Assert.Same(volume, mod.Setting("Volume", 9));
         Assert.Equal((3, "Volume level"), (volume.Value, volume.DisplayName));
         volume.Value = 7;
-        var again = Restarted(() => Game.NewMod("Data Settings!", "data-settings-run2").Setting("Volume", 3));
+        // A new run of the loader: the preferences are saved, and the category is read back from the file.
+        MelonPreferences.Save();
+        MelonPreferences.Forget("DataSettings");
+        var again = Game.NewMod("Data Settings!", "data-settings-run2").Setting("Volume", 3);
         Assert.NotSame(volume, again);
         Assert.Equal((7, 3), (again.Value, again.DefaultValue));
         // A name with fewer than three letters or digits names its category from the id.
