@@ -178,9 +178,9 @@ public class KeyTests
         Assert.Equal("Shift+G", torch.Text);
         Assert.Contains("keytest_torch_torch = \"Shift+G\"", StoredKeys());
         Press("Show the list");
-        Assert.Contains(Page(), t => t.Contains("Bayside island town"));
+        Assert.Contains(Page(), t => t.StartsWith("Bayside: Bayside island town"));
         Press("Hide the list");
-        Assert.DoesNotContain(Page(), t => t.Contains("Bayside island town"));
+        Assert.DoesNotContain(Page(), t => t.StartsWith("Bayside: Bayside island town"));
         var report = Path.Combine(MelonEnvironment.UserDataDirectory, "VelvoTo", "SelfCheck.txt");
         if (File.Exists(report)) File.Delete(report);
         Press("Run the self-check now");
