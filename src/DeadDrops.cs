@@ -248,5 +248,5 @@ public static class DeadDrops
             yield return new Claim { Mod = kv.Value, Kind = "deaddrop", What = "stash", Value = kv.Key };
     }
 
-    private static string Key(string s) => new string((s ?? "").Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
+    internal static string Key(string s) => new string((s ?? "").Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
 }

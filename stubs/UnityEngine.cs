@@ -196,7 +196,7 @@ namespace UnityEngine
 
     public class Transform : Component, IEnumerable
     {
-        internal readonly List<Transform> Children = new();
+        internal List<Transform> Children = new();
         private Transform _parent;
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
@@ -214,7 +214,7 @@ namespace UnityEngine
         protected internal override Component CopyFor()
         {
             var t = (Transform)MemberwiseClone();
-            typeof(Transform).GetField(nameof(Children), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(t, new List<Transform>());
+            t.Children = new();
             t._parent = null;
             return t;
         }

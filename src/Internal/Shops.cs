@@ -54,12 +54,9 @@ internal static class Shops
             if (!o.Withdrawn) { var offer = o; Guard.Run(o.Mod, "selling '" + o.ItemId + "'", () => Place(offer, shops)); }
     }
 
-    /// <summary>Letters and digits only, lower case: "Gas-Mart (West)" gives "gasmartwest".</summary>
-    private static string Key(string s) => new string((s ?? "").Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
-
-    /// <summary>"all" names every shop; any other key the shops whose name holds it.</summary>
+    /// <summary>"all" names every shop; any other key the shops whose name holds it, letters and digits only, case ignored.</summary>
     private static bool Names(string key, string shopName) =>
-        key == VelvoTo.Shops.Everywhere || (Key(key).Length > 0 && Key(shopName).Contains(Key(key)));
+        key == VelvoTo.Shops.Everywhere || (DeadDrops.Key(key).Length > 0 && DeadDrops.Key(shopName).Contains(DeadDrops.Key(key)));
 
     private static void Place(ShopOffer o, List<ShopInterface> shops)
     {
