@@ -159,6 +159,7 @@ namespace UnityEngine
         {
             var copy = new GameObject(parent is null ? name + "(Clone)" : name) { layer = layer, hideFlags = hideFlags, _active = _active, tag = tag };
             copy.Attach(transform.CopyFor());
+            copy.transform.localPosition = transform.localPosition; copy.transform.localRotation = transform.localRotation; copy.transform.localScale = transform.localScale;
             foreach (var c in Components) if (c is not Transform) copy.Attach(c.CopyFor());
             foreach (var child in transform.Children.ToArray()) child.gameObject.CloneTree(copy.transform);
             copy.transform.SetParent(parent, false);

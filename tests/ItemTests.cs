@@ -39,7 +39,7 @@ public class ItemTests
     {
         Game.Start();
         if (ItemArtMod.Mod == null)
-            MelonHost.Load(new ItemArtFile(new() { ["ItemArt.Assets.crate.glb"] = Glb(), ["ItemArt.Assets.crate.png"] = Png(new Color32(0, 0, 255, 255)) }));
+            MelonHost.Load(new ItemArtFile(new() { ["ItemArt.Assets.crate.glb"] = Glb(), ["ItemArt.Assets.sign.glb"] = Glb("0,1,0,1"), ["ItemArt.Assets.crate.png"] = Png(new Color32(0, 0, 255, 255)) }));
         return ItemArtMod.Mod;
     }
 
@@ -85,7 +85,8 @@ public class ItemTests
         var built = item.Mod.Item("itemart:lamp").ModelSize(0.5f)
             .Model(() => Visuals.Part(null, PrimitiveType.Cube, Vector3.zero, new Vector3(2, 1, 1), Visuals.Material(new Color(1, 1, 0)), name: "Lamp")).Register().NewModel();
         Assert.Equal(("Lamp", 0.5f), (built.name, Largest(built)));
-        Assert.NotNull(item.NewModel().transform.Find("Body/Lid"));
+        var copied = item.NewModel().transform.Find("Body/Lid");
+        Assert.Equal((new Vector3(0, 0.5f, -1), new Vector3(2, 2, 2)), (copied.localPosition, copied.localScale));
         var box = item.Mod.Item("itemart:box").IconColor(Color.green).ModelSize(0.6f).Register().NewModel();
         Assert.Equal((Color.green, 0.6f), (box.GetComponent<Renderer>().sharedMaterial.color, Largest(box)));
     }
@@ -164,6 +165,8 @@ public class ItemTests
         Assert.Equal((Color.red, 0.25f, 0.5f), (mats[0].color, mats[0].GetFloat("_Metallic"), mats[0].GetFloat("_Smoothness")));
         var glow = mats[1].GetColor("_EmissionColor");
         Assert.Equal((0.5f, 0.25f, 0f), (glow.r, glow.g, glow.b));
+        // Another file's material of the same name keeps its own colour.
+        Assert.Equal(Color.green, Visuals.LoadGlb(mod, "sign.glb").transform.Find("Body/Lid").GetComponent<Renderer>().sharedMaterials[0].color);
 
         Assert.Null(Visuals.LoadGlb(mod, "nothing.glb"));
         Assert.True(Game.Logged("[Item Art] loading nothing.glb failed: FileNotFoundException"));
@@ -171,24 +174,24 @@ public class ItemTests
 
     // ---- the test's own art: a GLB and a PNG, made as an exporter would write them ----
 
-    /// <summary>A triangle under a parent node, its mesh in two parts: red and metallic, and glowing orange.</summary>
-    static byte[] Glb()
+    /// <summary>A triangle under a parent node, its mesh in two parts: the material "Red" (red unless another colour is given) and metallic, and glowing orange.</summary>
+    static byte[] Glb(string red = "1,0,0,1")
     {
         var bin = new MemoryStream();
         var w = new BinaryWriter(bin);
         foreach (var f in new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 2, 0, 0, 1, 0, 0, 1, 0, 0, 1, 0, 0, 1, 0, 0, 0.25f }) w.Write(f);
         foreach (ushort i in new ushort[] { 0, 1, 2, 0 }) w.Write(i);
-        const string json = """
+        var json = $$$"""
             {"asset":{"version":"2.0"},"buffers":[{"byteLength":104}],
             "bufferViews":[{"buffer":0,"byteOffset":0,"byteLength":36},{"buffer":0,"byteOffset":36,"byteLength":36},
             {"buffer":0,"byteOffset":72,"byteLength":24},{"buffer":0,"byteOffset":96,"byteLength":6}],
             "accessors":[{"bufferView":0,"componentType":5126,"count":3,"type":"VEC3"},{"bufferView":1,"componentType":5126,"count":3,"type":"VEC3"},
             {"bufferView":2,"componentType":5126,"count":3,"type":"VEC2"},{"bufferView":3,"componentType":5123,"count":3,"type":"SCALAR"}],
-            "materials":[{"name":"Red","pbrMetallicRoughness":{"baseColorFactor":[1,0,0,1],"metallicFactor":0.25,"roughnessFactor":0.5}},
+            "materials":[{"name":"Red","pbrMetallicRoughness":{"baseColorFactor":[{{{red}}}],"metallicFactor":0.25,"roughnessFactor":0.5}},
             {"name":"Glow","emissiveFactor":[1,0.5,0]}],
             "meshes":[{"primitives":[{"attributes":{"POSITION":0,"NORMAL":1,"TEXCOORD_0":2},"indices":3,"material":0},
             {"attributes":{"POSITION":0,"NORMAL":1,"TEXCOORD_0":2},"indices":3,"material":1}]}],
-            "nodes":[{"name":"Body","children":[1]},{"name":"Lid","mesh":0,"translation":[0,0.5,1]}]}
+            "nodes":[{"name":"Body","children":[1]},{"name":"Lid","mesh":0,"translation":[0,0.5,1],"scale":[2,2,2]}]}
             """;
         var text = Encoding.UTF8.GetBytes(json.PadRight((json.Length + 3) / 4 * 4));
         var glb = new MemoryStream();

@@ -238,7 +238,7 @@ namespace VelvoTo.Internal
                     if (e.maxColorComponent > 1e-3f) emit = e;
                 }
                 // Smoothness is 1 minus roughness, so roughness 0.3 becomes 0.7.
-                list[i] = Mats.Lit($"glb_{name}", color, metal, 1f - rough, emit);
+                list[i] = Mats.Lit($"glb_{name}_{color}_{metal}_{rough}_{emit}", color, metal, 1f - rough, emit);
             }
             return list;
         }
