@@ -61,8 +61,9 @@ namespace StandIn
                 Time.frameCount++;
                 GUI.Drawn.Clear();
                 MelonHost.Update();
-                if (Input.GetKeyDown(KeyCode.Escape) && !GameInput.Exit() && Phone != null && Phone.IsOpen) Phone.SetIsOpen(false);
+                if (!Input.Disabled && Input.GetKeyDown(KeyCode.Escape) && !GameInput.Exit() && Phone != null && Phone.IsOpen) Phone.SetIsOpen(false);
                 Input.EndFrame();
+                UnityEngine.InputSystem.Keyboard.current.EndFrame();
             }
         }
 

@@ -555,10 +555,13 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> HeldKeys = new(), DownKeys = new(), UpKeys = new();
         public static Vector2 mouseScrollDelta { get; private set; }
+        /// <summary>Set for a build with the Input System only: reading a key here then throws.</summary>
+        public static bool Disabled;
 
-        public static bool GetKey(KeyCode k) => HeldKeys.Contains(k);
-        public static bool GetKeyDown(KeyCode k) => DownKeys.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => UpKeys.Contains(k);
+        public static bool GetKey(KeyCode k) => Read(HeldKeys, k);
+        public static bool GetKeyDown(KeyCode k) => Read(DownKeys, k);
+        public static bool GetKeyUp(KeyCode k) => Read(UpKeys, k);
+        static bool Read(HashSet<KeyCode> keys, KeyCode k) => Disabled ? throw new InvalidOperationException("The legacy input manager is switched off.") : keys.Contains(k);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);

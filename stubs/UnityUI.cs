@@ -149,13 +149,30 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine.InputSystem
 {
-    /// <summary>The Input System's keys; the stand-in reads keys through the legacy input only.</summary>
-    public enum Key { None, Space, Enter, Tab, Backquote, Escape }
+    /// <summary>The Input System's keys.</summary>
+    public enum Key
+    {
+        None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket, RightBracket, Minus, Equals,
+        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
+        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta, ContextMenu, Escape,
+        LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert, Delete,
+        CapsLock, NumLock, PrintScreen, ScrollLock, Pause, NumpadEnter, NumpadDivide, NumpadMultiply, NumpadPlus, NumpadMinus, NumpadPeriod, NumpadEquals,
+        Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
+        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+    }
 
+    /// <summary>The keyboard as the Input System reads it; a test presses and releases its keys.</summary>
     public sealed class Keyboard
     {
-        public static Keyboard current => null;
-        public Controls.KeyControl this[Key key] => null;
+        private readonly Dictionary<Key, Controls.KeyControl> _keys = new();
+        public static Keyboard current { get; } = new();
+        public Controls.KeyControl this[Key key] => _keys.TryGetValue(key, out var c) ? c : _keys[key] = new();
+
+        public void Press(Key key) { var c = this[key]; c.wasPressedThisFrame = !c.isPressed; c.isPressed = true; }
+        public void Release(Key key) { var c = this[key]; c.wasReleasedThisFrame = c.isPressed; c.isPressed = false; }
+        /// <summary>The end of a frame: what went down or up is past.</summary>
+        public void EndFrame() { foreach (var c in _keys.Values) c.wasPressedThisFrame = c.wasReleasedThisFrame = false; }
     }
 
     public sealed class Mouse

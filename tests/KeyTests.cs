@@ -4,6 +4,7 @@ using MelonLoader.Utils;
 using StandIn;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using VelvoTo.Internal;
 using Xunit;
@@ -47,6 +48,36 @@ public class KeyTests
         Assert.Equal(2, fired);
         open.ResetToDefault();
         Assert.Contains("keytest_stash_open = \"Ctrl+K\"", StoredKeys());
+    }
+
+    [Fact]
+    public void CtrlCombosFireWhereOnlyTheInputSystemReadsKeys()
+    {
+        var mod = Game.NewMod("Key Test Input System", "keytest-inputsystem");
+        var quit = mod.Key("quit", "Quit the job", KeyCode.Q, KeyMods.Ctrl);
+        int fired = 0;
+        quit.Pressed += () => fired++;
+        Game.Load();
+
+        var keyboard = Keyboard.current;
+        Input.Disabled = true;
+        try
+        {
+            keyboard.Press(Key.RightCtrl);
+            keyboard.Press(Key.Q);
+            Host.Frame();
+            Assert.Equal((1, true), (fired, quit.Held));
+        }
+        finally
+        {
+            keyboard.Release(Key.RightCtrl);
+            keyboard.Release(Key.Q);
+            Host.Frame();
+            // The framework keeps reading the Input System once the legacy input has failed; the
+            // other tests press keys through the legacy input.
+            Input.Disabled = false;
+            typeof(KeyInput).GetField("_legacyBroken", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+        }
     }
 
     [Fact]

@@ -425,6 +425,8 @@ internal static class KeyInput
                 name = "Numpad" + name.Substring(6);
             else if (name == "BackQuote")
                 name = "Backquote";
+            else if (name.EndsWith("Control"))
+                name = name.Substring(0, name.Length - 7) + "Ctrl";
             // Names with no Input System key give null, which every caller reads as not pressed.
             return Enum.TryParse(name, true, out Key ik) ? kb[ik] : null;
         }
