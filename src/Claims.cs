@@ -63,7 +63,7 @@ public static class Claims
         var c = new Claim { Mod = mod?.Name ?? "?", Kind = "place", What = what ?? "a place", Centre = centre, Radius = Mathf.Max(0, radius) };
         // Clashes are found before this claim is stored, and claims under the same mod name are
         // skipped, so a mod never clashes with its own places.
-        var clashing = Clashing(centre, radius, mod?.Name);
+        var clashing = Clashing(centre, c.Radius, c.Mod);
         ClaimsData.Places.RemoveAll(p => p.Mod == c.Mod && p.What == c.What);   // restated for one place: the latest wins
         ClaimsData.Places.Add(c);
 
@@ -82,7 +82,7 @@ public static class Claims
     /// since Place stores a null what as "a place".
     /// </summary>
     public static void Release(Mod mod, string what) =>
-        ClaimsData.Places.RemoveAll(p => p.Mod == mod?.Name && p.What == what);
+        ClaimsData.Places.RemoveAll(p => p.Mod == (mod?.Name ?? "?") && p.What == what);
 
     /// <summary>Will building here put you on someone else's toes? Ask before you build.</summary>
     public static bool IsFree(Vector3 centre, float radius, Mod mod = null) => Clashing(centre, radius, mod?.Name).Count == 0;
@@ -128,8 +128,9 @@ public static class Claims
             out_.AddRange(ClaimsData.Live);
             out_.AddRange(DeadDrops.AllClaims());
 
-            // Seeded keys are marked BuiltIn; keys registered at runtime through Keys are not.
-            foreach (var k in KeyClaims)
+            // Seeded keys are marked BuiltIn; keys registered at runtime through Keys are not. A seeded
+            // key with an install condition is listed only while that mod is installed.
+            foreach (var k in KeyClaims.Where(k => k.OnlyWhenInstalled == null || Installed.Mod(k.OnlyWhenInstalled)))
                 out_.Add(new Claim { Mod = k.Mod, Kind = "key", What = k.What, Value = Keys.Describe(k.Key, k.Mods), BuiltIn = true });
             foreach (var k in Keys.All)
                 out_.Add(new Claim { Mod = k.Owner.Name, Kind = "key", What = k.Label, Value = k.Text });

@@ -124,6 +124,7 @@ internal static class Items
                 i.Problem = "the game (or another mod) already has an item with this id";
                 Core.Log?.Error($"{i.Mod.Name}: an item '{i.Id}' already exists (from the game or a mod not on VelvoTo); skipped.");
                 Report.Problem($"Item id '{i.Id}' already in the game");
+                ById.Remove(i.Id);
                 return;
             }
 

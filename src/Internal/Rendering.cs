@@ -173,7 +173,7 @@ internal static class Icons
             try { tex = ig.GetTexture(tr, 256); }
             finally { ig.ModifyLighting = oldLight; }
             // false keeps the item for the next pass.
-            if (tex == null || !Visible(tex)) return false;   // the photo came out empty: try later
+            if (tex == null || !Visible(tex)) { if (tex != null) UnityEngine.Object.Destroy(tex); return false; }   // the photo came out empty: try later
 
             var sprite = Durable(tex, i.Id);
             if (i.Def != null) i.Def.Icon = sprite;
