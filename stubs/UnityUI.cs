@@ -169,8 +169,8 @@ namespace UnityEngine.InputSystem
         public static Keyboard current { get; } = new();
         public Controls.KeyControl this[Key key] => _keys.TryGetValue(key, out var c) ? c : _keys[key] = new();
 
-        public void Press(Key key) { var c = this[key]; c.wasPressedThisFrame = !c.isPressed; c.isPressed = true; }
-        public void Release(Key key) { var c = this[key]; c.wasReleasedThisFrame = c.isPressed; c.isPressed = false; }
+        public void Press(Key key) { var c = this[key]; c.wasPressedThisFrame |= !c.isPressed; c.isPressed = true; }
+        public void Release(Key key) { var c = this[key]; c.wasReleasedThisFrame |= c.isPressed; c.isPressed = false; }
         /// <summary>The end of a frame: what went down or up is past.</summary>
         public void EndFrame() { foreach (var c in _keys.Values) c.wasPressedThisFrame = c.wasReleasedThisFrame = false; }
     }
