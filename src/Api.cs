@@ -13,7 +13,7 @@ namespace VelvoTo
     public static class Session
     {
         public static bool InSave => Internal.Lifecycle.InSave;
-        public static bool InMenu => Internal.Lifecycle.Scene_ == "Menu";
+        public static bool InMenu => Internal.Lifecycle.SceneName == "Menu";
 
         public static NetRole Role => Internal.Lifecycle.Role();
         /// <summary>
@@ -76,7 +76,7 @@ namespace VelvoTo
         internal NpcRef(string id) => Id = id;
         public string Id { get; }
 
-        internal Il2CppScheduleOne.NPCs.NPC Native => Internal.Npcs.Find_(Id);
+        internal Il2CppScheduleOne.NPCs.NPC Native => Internal.Npcs.Find(Id);
         public bool Exists => Native != null;
         public string Name { get { var n = Native; if (n == null) return Id; try { return (n.FirstName + " " + n.LastName).Trim(); } catch { return Id; } } }
         public string FirstName { get { try { return Native?.FirstName ?? ""; } catch { return ""; } } }

@@ -92,7 +92,7 @@ public static class Claims
     {
         // Live claims are refreshed on every call, so the answer reflects them as they are now.
         ClaimsData.RefreshLive();
-        var out_ = new List<Claim>();
+        var clashes = new List<Claim>();
         foreach (var c in ClaimsData.Places.Concat(ClaimsData.Live))
         {
             // Claims of the asking mod are skipped, ignoring case; with no mod given, every claim
@@ -104,9 +104,9 @@ public static class Claims
             if (!(c.Centre.y > 100f || centre.y > 100f)) d.y = 0;   // on the ground only the distance in plan counts; up in the sky the height counts too
             // Strict less-than: two 10 m claims whose centres are exactly 25 m apart (10 + 10 + 5)
             // do not clash.
-            if (d.magnitude < c.Radius + radius + Margin) out_.Add(c);
+            if (d.magnitude < c.Radius + radius + Margin) clashes.Add(c);
         }
-        return out_;
+        return clashes;
     }
 
     // ------------------------------------------------------------------
@@ -124,17 +124,17 @@ public static class Claims
             // Built fresh on each read from stored places, live claims, dead-drop claims, seeded
             // keys and runtime keys; changing the returned list changes nothing stored.
             ClaimsData.RefreshLive();
-            var out_ = new List<Claim>(ClaimsData.Places);
-            out_.AddRange(ClaimsData.Live);
-            out_.AddRange(DeadDrops.AllClaims());
+            var all = new List<Claim>(ClaimsData.Places);
+            all.AddRange(ClaimsData.Live);
+            all.AddRange(DeadDrops.AllClaims());
 
             // Seeded keys are marked BuiltIn; keys registered at runtime through Keys are not. A seeded
             // key with an install condition is listed only while that mod is installed.
             foreach (var k in KeyClaims.Where(k => k.OnlyWhenInstalled == null || Installed.Mod(k.OnlyWhenInstalled)))
-                out_.Add(new Claim { Mod = k.Mod, Kind = "key", What = k.What, Value = Keys.Describe(k.Key, k.Mods), BuiltIn = true });
+                all.Add(new Claim { Mod = k.Mod, Kind = "key", What = k.What, Value = Keys.Describe(k.Key, k.Mods), BuiltIn = true });
             foreach (var k in Keys.All)
-                out_.Add(new Claim { Mod = k.Owner.Name, Kind = "key", What = k.Label, Value = k.Text });
-            return out_;
+                all.Add(new Claim { Mod = k.Owner.Name, Kind = "key", What = k.Label, Value = k.Text });
+            return all;
         }
     }
 

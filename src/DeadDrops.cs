@@ -78,11 +78,11 @@ public static class DeadDrops
         var guid = GuidOf(preferred) ?? Table[0].Guid;
         // Mod is matched by reference and purpose ordinally, so a repeat call updates the
         // preference instead of adding a second claim.
-        var c = Claims_.FirstOrDefault(x => x.Mod == mod && x.Purpose == purpose);
+        var c = ModClaims.FirstOrDefault(x => x.Mod == mod && x.Purpose == purpose);
         if (c == null)
         {
             c = new DeadDropClaim { Mod = mod, Purpose = purpose };
-            Claims_.Add(c);
+            ModClaims.Add(c);
         }
         c.Preferred = guid;
         // Any claim may move here, not only this one, because the order of all claims decides who
@@ -111,7 +111,7 @@ public static class DeadDrops
         return null; // not one the game knows: say so rather than guessing
     }
 
-    private static readonly List<DeadDropClaim> Claims_ = new();
+    private static readonly List<DeadDropClaim> ModClaims = new();
 
     /// <summary>Moves and shortages already logged, so each is said once.</summary>
     private static readonly System.Collections.Generic.HashSet<string> Told =
@@ -166,7 +166,7 @@ public static class DeadDrops
             if (!taken.ContainsKey(kv.Key)) taken[kv.Key] = kv.Value;
         // A claim with no Guid yet, one later in Resolve's order, is not counted, so it cannot
         // block a claim before it.
-        foreach (var c in Claims_)
+        foreach (var c in ModClaims)
             if (!ReferenceEquals(c, except) && c.Guid != null && !taken.ContainsKey(c.Guid))
                 taken[c.Guid] = c.Mod?.Name + " (" + c.Purpose + ")";
         return taken;
@@ -201,9 +201,9 @@ public static class DeadDrops
     {
         // Cleared first so a claim's old drop cannot block a claim earlier in the order, and the
         // result depends only on the current claims.
-        foreach (var c in Claims_) c.Guid = null;
+        foreach (var c in ModClaims) c.Guid = null;
         // Ordinal order by mod id, then purpose, makes the outcome independent of load order.
-        foreach (var c in Claims_.OrderBy(x => x.Mod?.Id, StringComparer.Ordinal).ThenBy(x => x.Purpose, StringComparer.Ordinal))
+        foreach (var c in ModClaims.OrderBy(x => x.Mod?.Id, StringComparer.Ordinal).ThenBy(x => x.Purpose, StringComparer.Ordinal))
         {
             var taken = Users(c);
             // who holds the preferred drop and is named in both messages below.

@@ -317,8 +317,8 @@ public sealed class Keybind
 
     public bool DevOnly { get; }
 
-    public event Action Pressed { add => _pressed.Add(value); remove => _pressed.Remove(value); }
-    internal readonly Hook _pressed = new("key press");
+    public event Action Pressed { add => PressedHook.Add(value); remove => PressedHook.Remove(value); }
+    internal readonly Hook PressedHook = new("key press");
 
     /// <summary>
     /// Down needs exactly the bound modifiers, while Held needs at least them. With a binding of

@@ -22,5 +22,5 @@ public static class Installed
     /// <summary>Is any registered mod called this? Our mods and other people's.</summary>
     public static bool Mod(string name) => MelonBase.RegisteredMelons.Any(m => m?.Info != null && string.Equals(m.Info.Name, name, StringComparison.OrdinalIgnoreCase));
     /// <summary>The EldeLio mods on this machine, by name.</summary>
-    public static IReadOnlyList<string> EldeLioMods => Compat.WoodMods;
+    public static IReadOnlyList<string> EldeLioMods => Compat.EldeLioMods;
 }

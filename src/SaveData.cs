@@ -32,7 +32,7 @@ public sealed class SaveData<T> : Internal.IDataSlot where T : class, new()
     }
 
     public Mod Mod { get; }
-    /// <summary>The key, as handed to <see cref="Mod.Save{T}(string, int)"/>.</summary>
+    /// <summary>The key, as handed to <see cref="Mod.SaveData{T}(string, int)"/>.</summary>
     public string Key { get; }
     public int Version { get; }
     /// <summary>True once the save this belongs to has been read, and Value means something.</summary>

@@ -88,7 +88,7 @@ namespace VelvoTo.Internal
     internal static class Compat
     {
         internal static bool Scanned, S1Api, ModSettings;
-        internal static List<string> WoodMods = new List<string>();
+        internal static List<string> EldeLioMods = new List<string>();
         internal static System.Type Fyb;
         private static System.Reflection.PropertyInfo _fybDev, _fybUse;
 
@@ -96,7 +96,7 @@ namespace VelvoTo.Internal
         {
             Scanned = true;
             // The list is rebuilt on each scan, so repeat scans do not add duplicates.
-            WoodMods = new List<string>();
+            EldeLioMods = new List<string>();
             foreach (var m in MelonBase.RegisteredMelons)
             {
                 if (m?.Info == null) continue;
@@ -106,7 +106,7 @@ namespace VelvoTo.Internal
                 if (name.IndexOf("S1API", StringComparison.OrdinalIgnoreCase) >= 0 || asm.StartsWith("S1API", StringComparison.OrdinalIgnoreCase)) S1Api = true;
                 if (name == "Mod Settings") ModSettings = true;
                 if ((m.Info.Author ?? "").IndexOf("EldeLio", StringComparison.OrdinalIgnoreCase) >= 0 && name != "VelvoTo")
-                    WoodMods.Add(name);
+                    EldeLioMods.Add(name);
             }
             if (!S1Api)
                 S1Api = System.AppDomain.CurrentDomain.GetAssemblies().Any(a => (a.GetName().Name ?? "").StartsWith("S1API", StringComparison.OrdinalIgnoreCase));
@@ -124,7 +124,7 @@ namespace VelvoTo.Internal
             }
             catch { }
 
-            Core.Log?.Msg($"Found {WoodMods.Count} EldeLio mod(s){(S1Api ? ", S1API" : "")}{(Fyb != null ? ", Fortify Your Base" : "")}{(ModSettings ? ", Mod Settings" : "")}. VelvoTo works alongside all of them.");
+            Core.Log?.Msg($"Found {EldeLioMods.Count} EldeLio mod(s){(S1Api ? ", S1API" : "")}{(Fyb != null ? ", Fortify Your Base" : "")}{(ModSettings ? ", Mod Settings" : "")}. VelvoTo works alongside all of them.");
         }
 
         public static bool DevKeys

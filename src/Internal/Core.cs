@@ -206,7 +206,7 @@ namespace VelvoTo.Internal
             Files.Clear();
             Broken.Clear();
             _loaded = true;
-            foreach (var kv in Slots) foreach (var _s in kv.Value) LoadSlot(kv.Key, _s);
+            foreach (var kv in Slots) foreach (var slot in kv.Value) LoadSlot(kv.Key, slot);
         }
 
         static System.Text.Json.Nodes.JsonObject FileFor(Mod mod)
@@ -283,7 +283,7 @@ namespace VelvoTo.Internal
             _folder = null;
             Files.Clear();
             Broken.Clear();
-            foreach (var kv in Slots) foreach (var _s in kv.Value) Guard.Self("unload", _s.Unload);
+            foreach (var kv in Slots) foreach (var slot in kv.Value) Guard.Self("unload", slot.Unload);
         }
 
         // the game keeps a list of approved folders inside a save; the VelvoTo folder is added to it

@@ -62,8 +62,8 @@ namespace VelvoTo.Internal
             // Each mesh index is built once and shared by every node that references it.
             var meshCache = new Dictionary<int, (Mesh, Material[])>();
 
-            var root0 = new GameObject(name);
-            root0.transform.SetParent(parent, false);
+            var rootObject = new GameObject(name);
+            rootObject.transform.SetParent(parent, false);
 
             // Only nodes listed in no "children" array are built here. The rest are reached
             // through BuildNode's recursion under their parent.
@@ -75,9 +75,9 @@ namespace VelvoTo.Internal
 
             for (int i = 0; i < nodes.GetArrayLength(); i++)
                 if (!isChild.Contains(i))
-                    BuildNode(root, nodes, i, root0.transform, glb, chunkStart, materials, meshCache);
+                    BuildNode(root, nodes, i, rootObject.transform, glb, chunkStart, materials, meshCache);
 
-            return root0;
+            return rootObject;
         }
 
         /// <summary>Wire the glTF node graph into Unity.  glTF is right-handed

@@ -41,7 +41,7 @@ internal static class Npcs
     }
 
     /// <summary>Find an NPC by its id, or null.</summary>
-    internal static NPC Find_(string id)
+    internal static NPC Find(string id)
     {
         if (string.IsNullOrEmpty(id) || !Session.InSave) return null;
         if (Cache.TryGetValue(id, out var hit) && hit != null) return hit;
@@ -93,12 +93,12 @@ internal static class Npcs
         {
             // Customer hooks are reset only on the first tick after leaving a save, while the
             // caches still hold entries.
-            if (Cache.Count > 0 || Circles.Count > 0) Customers_.Reset();
+            if (Cache.Count > 0 || Circles.Count > 0) CustomerDeals.Reset();
             Cache.Clear();
             Circles.Clear();
             return;
         }
-        Customers_.Tick();
+        CustomerDeals.Tick();
 
         // The visibility pass runs every 4 seconds, and only while some NPC id is declared.
         if (Visible.Count == 0 || Time.unscaledTime < _visAt) return;
@@ -122,7 +122,7 @@ internal static class Npcs
 
         foreach (var id in Visible)
         {
-            var npc = Find_(id);
+            var npc = Find(id);
             if (npc == null) continue;
             try
             {

@@ -6,7 +6,7 @@ internal static class Mats
 {
     private static Shader? _lit;
 
-    private static Shader Shader_()
+    private static Shader LitShader()
     {
         if (_lit != null) return _lit;
         // Fallbacks: URP Lit, URP Simple Lit, any loaded shader with "Lit" in its name, then
@@ -25,7 +25,7 @@ internal static class Mats
         // Keyed by name only. A later call with the same key but other values gets the first
         // material; a destroyed entry is rebuilt.
         if (Cache.TryGetValue(key, out var m) && m != null) return m;
-        m = new Material(Shader_()) { name = "VelvoTo_" + key, color = color };
+        m = new Material(LitShader()) { name = "VelvoTo_" + key, color = color };
         // URP reads _BaseColor, while color sets the built-in main colour, so both are set.
         if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", color);
         if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", metallic);

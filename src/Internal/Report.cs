@@ -40,10 +40,10 @@ internal static class Report
         // Runs once per Schedule call.
         _at = -1;
         Build();
-        bool icons = true, file = true;
+        bool log = true, file = true;
         // A missing or failing setting counts as on.
-        try { icons = Core.LogSelfCheck?.Value ?? true; file = Core.WriteSelfCheckFile?.Value ?? true; } catch { }
-        if (icons) foreach (var line in Summary()) Core.Log?.Msg(line);
+        try { log = Core.LogSelfCheck?.Value ?? true; file = Core.WriteSelfCheckFile?.Value ?? true; } catch { }
+        if (log) foreach (var line in Summary()) Core.Log?.Msg(line);
         if (file) WriteFile();
     }
 

@@ -202,8 +202,8 @@ internal static class Keys
         {
             var b = All[i];
             // Binds with no subscribers skip the Down check.
-            if (b._pressed.Count > 0 && b.Down)
-                b._pressed.Raise();
+            if (b.PressedHook.Count > 0 && b.Down)
+                b.PressedHook.Raise();
         }
     }
 
@@ -495,7 +495,7 @@ internal static class Players
 /// </summary>
 internal static class Lifecycle
 {
-    internal static string Scene_ = "";
+    internal static string SceneName = "";
     internal static bool InSave;
     internal static bool Loading;
     internal static string Folder;
@@ -529,12 +529,12 @@ internal static class Lifecycle
 
     public static void Scene(string name)
     {
-        var was = Scene_;
-        Scene_ = name ?? "";
+        var was = SceneName;
+        SceneName = name ?? "";
         // Only leaving Main ends a save. Other scene changes keep it.
-        if (was == "Main" && Scene_ != "Main")
+        if (was == "Main" && SceneName != "Main")
             Exit();
-        if (Scene_ == "Menu")
+        if (SceneName == "Menu")
         {
             _menuRaised = true;
             Events.MainMenuHook.Raise();
@@ -573,7 +573,7 @@ internal static class Lifecycle
 
         // _loadedAt of 0 means the delay is not yet started. The save is entered only once these
         // conditions still hold 1.5 s after they were first seen.
-        if (!InSave && loaded && Scene_ == "Main" && Player.Local != null)
+        if (!InSave && loaded && SceneName == "Main" && Player.Local != null)
         {
             if (_loadedAt <= 0)
                 _loadedAt = Time.unscaledTime + 1.5f; // give mods a moment before raising
@@ -583,19 +583,19 @@ internal static class Lifecycle
 
         // Leaving Main or the game reporting unloaded ends the save, even without a scene
         // callback.
-        if (InSave && (!loaded || Scene_ != "Main"))
+        if (InSave && (!loaded || SceneName != "Main"))
             Exit();
 
         // Catches the menu when Scene was not called for it. _menuRaised stops it repeating every
         // beat until Exit clears it.
-        if (!_menuRaised && Scene_ == "Menu")
+        if (!_menuRaised && SceneName == "Menu")
         {
             _menuRaised = true;
             Events.MainMenuHook.Raise();
         }
 
         if (InSave)
-            Time_();
+            PollTime();
     }
 
     private static void Enter(LoadManager lm)
@@ -623,7 +623,7 @@ internal static class Lifecycle
         LastTime = LastDay = LastHour = -1;
         // Priming here, before data loads and SaveLoaded is raised, means handlers see real minute
         // and day changes from the next beat on.
-        Time_(); // prime the observers so the first real beat can't be 'first'
+        PollTime(); // prime the observers so the first real beat can't be 'first'
         // Mod data is loaded before SaveLoaded is raised, so its handlers can read it. A null
         // folder (guest) is passed through as is.
         Store.LoadAll(Folder);
@@ -660,7 +660,7 @@ internal static class Lifecycle
         Events.QuittingHook.Raise();
     }
 
-    private static void Time_()
+    private static void PollTime()
     {
         TimeManager tm = null;
         try

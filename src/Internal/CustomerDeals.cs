@@ -13,7 +13,7 @@ namespace VelvoTo.Internal;
 /// <see cref="Customer"/> components on NPCs, and this walks the live customer
 /// list to hook each one once and turn its quest into a plain record.
 /// </summary>
-internal static class Customers_
+internal static class CustomerDeals
 {
     /// <summary>
     /// Instance ids of customers that already have listeners. It is cleared by Reset, so the next
