@@ -101,7 +101,7 @@ namespace VelvoTo
         public static IReadOnlyList<NpcRef> Near(Vector3 point, float radius)
         {
             return Internal.Npcs.AllNative()
-                .Select(n => (n, ((UnityEngine.Component)n).transform.position - point))
+                .Select(n => (n, n.transform.position - point))
                 .Where(x => x.Item2.sqrMagnitude <= radius * radius)
                 .OrderBy(x => x.Item2.sqrMagnitude)
                 .Select(x => new NpcRef(x.n.ID)).ToList();

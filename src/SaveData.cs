@@ -94,10 +94,7 @@ public sealed class SaveData<T> : Internal.IDataSlot where T : class, new()
                 // read.
                 for (int i = v; i < Version; i++)
                     if (_steps.TryGetValue(i, out var step))
-                    {
-                        int from = i;
-                        if (!Guard.Run(Mod, $"upgrading saved data '{Key}' from v{from}", () => step(node))) break;
-                    }
+                        if (!Guard.Run(Mod, $"upgrading saved data '{Key}' from v{i}", () => step(node))) break;
                 // A failed read leaves Value at new T().
                 var nowLoaded = Guard.Get(Mod, $"reading saved data '{Key}'", () => node.Deserialize<T>(Store.Json), default(T));
                 if (nowLoaded != null) Value = nowLoaded;

@@ -216,8 +216,7 @@ namespace VelvoTo.Internal
             if (_folder != null)
             {
                 var file = FileOf(_folder, mod);
-                string error;
-                f = Read(file, out error);
+                f = Read(file, out var error);
                 // A missing file returns null with no error and gives a fresh start without being
                 // marked broken. Only a file that exists but won't parse lands here.
                 if (f == null && error != null)
@@ -225,8 +224,7 @@ namespace VelvoTo.Internal
                     // the file is unreadable: use the backup of the save before, else start fresh for the
                     // session and leave the file on disk untouched —
                     // the next save sets the damaged file to one side first
-                    string bakError;
-                    var bak = Read(file + ".bak", out bakError);
+                    var bak = Read(file + ".bak", out _);
                     if (bak != null)
                     {
                         // Not added to Broken, so the next save writes over the damaged file like

@@ -58,16 +58,14 @@ internal static class CustomerDeals
             // to, added once per customer.
             if (Hooked.Add(id))
             {
-                // A copy for the closures, so each listener reports its own customer.
-                var cust = c;
                 try { c.onDealCompleted.AddListener((UnityAction)new Action(() =>
-                    Customers.DoneHook.Raise(Info(cust, cust.CurrentContract?.ProductList,
-                        cust.CurrentContract != null ? cust.CurrentContract.Payment : 0f)))); }
+                    Customers.DoneHook.Raise(Info(c, c.CurrentContract?.ProductList,
+                        c.CurrentContract != null ? c.CurrentContract.Payment : 0f)))); }
                 catch { }
                 // The contract passed to the event is used here, not CurrentContract, which may
                 // not be set yet.
                 try { c.onContractAssigned.AddListener((UnityAction<Il2CppScheduleOne.Quests.Contract>)new Action<Il2CppScheduleOne.Quests.Contract>(ct =>
-                    Customers.AcceptHook.Raise(Info(cust, ct?.ProductList, ct != null ? ct.Payment : 0f)))); }
+                    Customers.AcceptHook.Raise(Info(c, ct?.ProductList, ct != null ? ct.Payment : 0f)))); }
                 catch { }
             }
 

@@ -37,9 +37,8 @@ namespace VelvoTo.Internal
             p.Space(12);
             p.Title("Keys");
             if (Keys.All.Count == 0) p.Text("No mod has a key here yet.");
-            foreach (var k in Keys.All.Where(k => !k.DevOnly || Frame.DevKeys))
+            foreach (var bind in Keys.All.Where(k => !k.DevOnly || Frame.DevKeys))
             {
-                var bind = k;
                 var conflicts = bind.Conflicts;
                 var line = bind.Owner.Name + ": " + bind.Label + "   [" + bind.Text + "]" +
                     (bind.DevOnly ? " (developer)" : "") +

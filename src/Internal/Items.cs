@@ -278,7 +278,7 @@ internal static class Items
         {
             var inv = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerInventory>.Instance;
             // Nothing is removed unless the full quantity is carried.
-            if (inv == null || qty <= 0 || (uint)inv.GetAmountOfItem(id) < qty) return false;
+            if (inv == null || qty <= 0 || inv.GetAmountOfItem(id) < qty) return false;
             inv.RemoveAmountOfItem(id, (uint)qty);
             return true;
         }

@@ -25,8 +25,7 @@ internal static class Models
         if (go == null) go = Box(i.TileColor);
 
         // false keeps the model's local position, rotation and scale as they are.
-        if (parent != null) go.transform.SetParent(parent, false);
-        else go.transform.SetParent(null, false);
+        go.transform.SetParent(parent, false);
 
         // Scaling the root is only an estimate (it doesn't know the orientation);
         // FitTo corrects once it's in the hand.

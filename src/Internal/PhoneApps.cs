@@ -50,7 +50,7 @@ internal static class PhoneApps
 
         foreach (var app in Apps)
             if (!app.Built)
-                { var a = app; Guard.Run(a.Owner, "adding the '" + a.Title + "' app", () => Make(a, home)); }
+                Guard.Run(app.Owner, "adding the '" + app.Title + "' app", () => Make(app, home));
     }
 
     /// <summary>Finds a child of a transform by name, searching all the way down.</summary>

@@ -72,10 +72,7 @@ internal static class Products
 
         foreach (var p in List)
             if (!p.Settled)
-            {
-                var prod = p;
-                Guard.Run(p.Mod, "product '" + p.Id + "'", () => Step(pm, prod));
-            }
+                Guard.Run(p.Mod, "product '" + p.Id + "'", () => Step(pm, p));
     }
 
     private static void Step(ProductManager pm, Product p)

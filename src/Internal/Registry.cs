@@ -24,8 +24,7 @@ namespace VelvoTo.Internal
         {
             // "  Cool_Mod v2! " becomes "cool_mod.v2". Every other character turns into '.', and
             // dots at either end are dropped. An id made only of symbols becomes "".
-            var cleaned = new string((id ?? "").Trim().ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) || c == '.' || c == '-' || c == '_' ? c : '.').ToArray()).Trim('.');
-            return cleaned;
+            return new string((id ?? "").Trim().ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) || c == '.' || c == '-' || c == '_' ? c : '.').ToArray()).Trim('.');
         }
 
         public static Mod Add(MelonBase melon, string id)
