@@ -77,10 +77,9 @@ internal static class Report
     /// <summary>The whole check, for the file and for anyone asking what is going on.</summary>
     public static string Build()
     {
-        const string FrameVersion = "1.0.0";
         var sb = new StringBuilder();
         // Stamped with local time.
-        sb.AppendLine($"VelvoTo {FrameVersion} self-check, {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
+        sb.AppendLine($"VelvoTo {Frame.Version} self-check, {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
         sb.AppendLine($"Save: {(Session.InSave ? $"slot {Session.SaveSlot} ({Session.SaveName}), {Session.Role}, day {Clock.Day}, {Clock.Text}" : "not in a save")}");
         sb.AppendLine($"Also installed: {(Installed.S1API ? "S1API; " : "")}{(Installed.FortifyYourBase ? "Fortify Your Base; " : "")}{(Installed.ModSettings ? "Mod Settings; " : "")}{(Installed.AnyListedOrders ? "EldeLio customer orders (AnyListed); " : "")}{Installed.EldeLioMods.Count} EldeLio mod(s)");
         sb.AppendLine();

@@ -28,7 +28,7 @@ internal static class Keys
 
     // Every keyboard key worth binding (no "None", no mouse or joystick buttons, no modifier keys).
     private static readonly KeyCode[] Candidates = [.. ((KeyCode[])Enum.GetValues(typeof(KeyCode))).Where(k =>
-        (int)k > 0 && (int)k < 323 &&
+        k > KeyCode.None && k < KeyCode.Mouse0 &&
         k is not (KeyCode.LeftControl or KeyCode.RightControl or KeyCode.LeftShift or KeyCode.RightShift
             or KeyCode.LeftAlt or KeyCode.RightAlt or KeyCode.LeftCommand or KeyCode.RightCommand or KeyCode.LeftWindows or KeyCode.RightWindows)).Distinct()];
 
@@ -156,7 +156,7 @@ internal static class Keys
                 if (key == KeyCode.None)
                 {
                     if (part.Length == 1 && char.IsDigit(part[0]))
-                        key = (KeyCode)(48 + (part[0] - '0'));
+                        key = KeyCode.Alpha0 + (part[0] - '0');
                     else if (part.Equals("(none)", StringComparison.OrdinalIgnoreCase))
                     {
                         // "(none)" ends parsing at once and succeeds with no key, ignoring any
@@ -281,7 +281,7 @@ internal static class Gui
     }
 }
 
-// ------------------------------------------------------- Interface 2: keyboard input
+// ---------------------------------------------------------------- keyboard input
 
 /// <summary>
 /// Keyboard/mouse reading that doesn't go through UnityEngine.Input: any build where that legacy input
@@ -434,7 +434,7 @@ internal static class KeyInput
     }
 }
 
-// ------------------------------------------------ Interface 2: player enumeration
+// ------------------------------------------------------------------- players
 
 /// <summary>Stable player ids (PlayerCode: the in-game player code, deterministic on every client including guests).</summary>
 internal static class Players
