@@ -16,7 +16,7 @@ public sealed class DeadDropClaim
     public string Purpose { get; internal set; }
     /// <summary>The guid the author first measured; what they would still like.</summary>
     public string Preferred { get; internal set; }
-    /// <summary>The guid it is now mapped to. Equals <see cref="Preferred"/> until <see cref="DeadDrops.Move"/>.</summary>
+    /// <summary>The guid it is now mapped to. Equals <see cref="Preferred"/> until <see cref="DeadDrops.Resolve"/> moves it.</summary>
     public string Guid { get; internal set; }
 
     /// <summary>What the game calls it.</summary>

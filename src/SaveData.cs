@@ -55,7 +55,7 @@ public sealed class SaveData<T> : Internal.IDataSlot where T : class, new()
         return this;
     }
 
-    /// <summary>Put the default value back. Call it and then <see cref="Save.Now"/> to wipe one save.</summary>
+    /// <summary>Put the default value back. Call it before the game saves to wipe one save.</summary>
     public void Reset()
     {
         // Dropping the kept newer data makes the next save write Value instead of the preserved

@@ -44,7 +44,7 @@ internal static class Items
         }
     }
 
-    // Play polling
+    // Polling for the game's item registry
     private static float _next;
     private static bool _ready;
     private static bool _iconsQueued;
