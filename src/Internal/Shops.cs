@@ -51,7 +51,7 @@ internal static class Shops
         _next = Time.unscaledTime + 2f;
         var shops = AllShops();
         foreach (var o in Offers.ToArray())
-            if (!o.Withdrawn) { var offer = o; Guard.Run(o.Mod, "selling '" + o.ItemId + "'", () => Place(offer, shops)); }
+            if (!o.Withdrawn) Guard.Run(o.Mod, "selling '" + o.ItemId + "'", () => Place(o, shops));
     }
 
     /// <summary>"all" names every shop; any other key the shops whose name holds it, letters and digits only, case ignored.</summary>
